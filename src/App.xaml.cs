@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace XboxOneRemotePower {
+    public partial class App : Application {
+    }
+}
