@@ -161,7 +161,6 @@ namespace XboxOneRemotePower {
                         bytesBuilder.Write(Convert.ToByte(0x00));
                         bytesBuilder.Write(Convert.ToByte(0x00));
                         bytesBuilder.Write(Convert.ToByte(0x00));
-                        bytesBuilder.Write(Convert.ToByte(0x00));
                         bytesBuilder.Write(Convert.ToByte(0x04));
                         bytesBuilder.Write(Convert.ToByte(0x00));
                         bytesBuilder.Write(Convert.ToByte(0x00));
