@@ -51,20 +51,22 @@ namespace XboxOneRemotePower {
                     // the retry branch below.
                     socket.Receive(buffer);
                     // A reply whose first byte is zero counts as a failure and triggers another
-                    // attempt one second later.
+                    // attempt one second later, unless 취소 has returned the button to "켜기".
                     if (buffer[0] > 0) {
                         LogToMessageBox("엑원이 켜졌습니다.");
                         LogToMessageBox("즐겜하세요.");
                         SetPowerButton(false);
                     }
-                    else {
+                    else if (this.Dispatcher.Invoke(() => this.powerButton.Content as string != "켜기")) {
                         LogToMessageBox("실패했습니다. 다시 시도합니다.");
                         powerTimer.Start();
                     }
                 }
                 catch {
-                    LogToMessageBox("실패했습니다. 다시 시도합니다.");
-                    powerTimer.Start();
+                    if (this.Dispatcher.Invoke(() => this.powerButton.Content as string != "켜기")) {
+                        LogToMessageBox("실패했습니다. 다시 시도합니다.");
+                        powerTimer.Start();
+                    }
                 }
             };
         }
@@ -188,8 +190,8 @@ namespace XboxOneRemotePower {
             }
             else {
                 LogToMessageBox("취소하였습니다.");
-                // Stopping the timer does not interrupt a callback already inside Receive, which
-                // can still log and restart the timer once.
+                // A callback already inside Receive sees the caption back at "켜기" and neither
+                // logs a failure nor restarts the timer.
                 powerTimer.Stop();
                 SetPowerButton(false);
                 return;
