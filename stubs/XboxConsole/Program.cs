@@ -24,7 +24,7 @@ namespace XboxConsole {
                 }
                 else if (packet[0] == 0xdd && packet[1] == 0x02) {
                     // Power on: 0x00, the ID's length, the ID, 0x00.
-                    if (packet.Length != 6 + packet[7] + 3) {
+                    if (packet.Length < 8 || packet.Length != 6 + packet[7] + 3) {
                         Console.WriteLine(line + "power on, ignored, its ID's length does not match.");
                         continue;
                     }
