@@ -43,10 +43,11 @@ namespace XboxOneRemotePower {
             // overlap: the next send starts after the previous receive returns or times out, up to
             // 3 seconds plus the 1-second wait.
             powerTimer.Elapsed += (s, e) => {
-                socket.Send(turnOnPacket);
-                socket.Send(pingPacket);
                 byte[] buffer = new byte[256];
                 try {
+                    // A failed send, such as an unreachable network, also lands in the retry branch.
+                    socket.Send(turnOnPacket);
+                    socket.Send(pingPacket);
                     // Blocks for at most ReceiveTimeout (3000 ms); a timeout throws and lands in
                     // the retry branch below.
                     socket.Receive(buffer);
@@ -112,6 +113,8 @@ namespace XboxOneRemotePower {
                 if (await Task.Run(() => {
                     try {
                         var ips = Dns.GetHostAddresses(address);
+                        // The previous attempt's socket is closed before it is replaced.
+                        socket?.Close();
                         // Only the first resolved address is used. An empty lookup result throws
                         // here, which the catch below reports as an address not found.
                         socket = new Socket(ips[0].AddressFamily, SocketType.Dgram, ProtocolType.Udp);
@@ -177,6 +180,10 @@ namespace XboxOneRemotePower {
                         return false;
                     }
                 })) {
+                    // 취소 during the lookup has already returned the button to "켜기": start nothing.
+                    if (this.powerButton.Content as string == "켜기") {
+                        return;
+                    }
                     LogToMessageBox("주소를 찾았습니다.");
                     LogToMessageBox("엑원 전원을 켜보겠습니다.");
                     powerTimer.Start();
