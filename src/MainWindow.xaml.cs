@@ -208,9 +208,9 @@ namespace XboxOneRemotePower {
         /// true switches to the running state (cancel caption, inputs locked); false restores the
         /// idle state.
         /// </summary>
-        private void SetPowerButton(bool oldState) {
+        private void SetPowerButton(bool running) {
             this.Dispatcher.Invoke(() => {
-                if (oldState) {
+                if (running) {
                     this.powerButton.Content = "취소";
                     addressTextBox.IsEnabled = false;
                     liveIdTextBox.IsEnabled = false;
