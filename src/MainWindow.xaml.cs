@@ -83,10 +83,8 @@ namespace XboxOneRemotePower {
             // go through the dispatcher.
             this.Dispatcher.Invoke(() => {
                 StreamWriter file = new StreamWriter(fileName, false);
-                string address = addressTextBox.Text;
-                string liveId = liveIdTextBox.Text;
-                file.WriteLine(address);
-                file.WriteLine(liveId);
+                file.WriteLine(addressTextBox.Text);
+                file.WriteLine(liveIdTextBox.Text);
                 file.Close();
             });
         }
